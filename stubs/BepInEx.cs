@@ -43,12 +43,11 @@ public static class Chainloader {
     public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
     // Creates the plugin, registers it under its GUID and runs its Awake.
-    public static T Start<T>() where T : BaseUnityPlugin, new() {
+    public static void Start<T>() where T : BaseUnityPlugin, new() {
         var plugin = new T();
         var metadata = typeof(T).GetCustomAttribute<BepInPlugin>();
         PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = plugin };
         typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(plugin, null);
-        return plugin;
     }
 }
 } // namespace BepInEx.Bootstrap
@@ -58,9 +57,10 @@ public sealed class ConfigFile {
     private readonly Dictionary<string, object> entries = new();
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {
-        if (!entries.TryGetValue(section + "." + key, out object entry)) {
+        string name = section + "." + key;
+        if (!entries.TryGetValue(name, out object entry)) {
             entry = new ConfigEntry<T> { Value = defaultValue };
-            entries.Add(section + "." + key, entry);
+            entries.Add(name, entry);
         }
         return (ConfigEntry<T>)entry;
     }

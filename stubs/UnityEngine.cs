@@ -32,14 +32,15 @@ public static class Debug {
 internal sealed class DebugLogHandler {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LogFormat(LogType logType, Object context, string format, object[] args) {
-        Console.WriteLine("[Unity " + logType + "] " + string.Format(format, args) +
-                          (context == null ? "" : " (" + context.name + ")"));
+        Console.WriteLine("[Unity " + logType + "] " + string.Format(format, args) + Of(context));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LogException(Exception exception, Object context) {
         Console.WriteLine("[Unity Exception] " + exception.GetType().Name + ": " + exception.Message +
-                          (context == null ? "" : " (" + context.name + ")"));
+                          Of(context));
     }
+
+    private static string Of(Object context) => context == null ? "" : " (" + context.name + ")";
 }
 } // namespace UnityEngine
