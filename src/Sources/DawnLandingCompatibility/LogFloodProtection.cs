@@ -133,16 +133,16 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin {
     private void Awake() {
         log = Logger;
         LogFloodProtection.Install(Config, log);
-        var metadata = BepInEx.Bootstrap.Chainloader.PluginInfos[
+        var dawnLib = BepInEx.Bootstrap.Chainloader.PluginInfos[
             "com.github.teamxiaolan.dawnlib"];
-        if (metadata.Metadata.Version != new Version(0, 9, 27)) {
-            log.LogError("Unsupported DawnLib version " + metadata.Metadata.Version +
+        if (dawnLib.Metadata.Version != new Version(0, 9, 27)) {
+            log.LogError("Unsupported DawnLib version " + dawnLib.Metadata.Version +
                          "; no patches installed. Built for 0.9.27.");
             return;
         }
 
         try {
-            var assembly = metadata.Instance.GetType().Assembly;
+            var assembly = dawnLib.Instance.GetType().Assembly;
             var extensions = assembly.GetType("Dawn.DungeonFlowExtensions", true);
             getInfo = AccessTools.Method(extensions, "GetDawnInfo");
             setInfo = AccessTools.Method(extensions, "SetDawnInfo");
@@ -156,11 +156,11 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin {
             var registration = assembly.GetType("Dawn.DungeonRegistrationHandler", true);
             MethodInfo load = AccessTools.Method(registration, "LoadDungeonBundle",
                 Type.EmptyTypes);
-            MethodInfo checkTiles = AccessTools.Method(
+            MethodInfo injectTileSets = AccessTools.Method(
                 registration, "TryInjectTileSets");
             if (getInfo == null || setInfo == null || dungeonRegistry == null ||
                 handoff == null || getArchetypeInfo == null || load == null ||
-                load.ReturnType != typeof(IEnumerator) || checkTiles == null) {
+                load.ReturnType != typeof(IEnumerator) || injectTileSets == null) {
                 throw new MissingMethodException(
                     "Expected DawnLib 0.9.27 dungeon API is unavailable.");
             }
@@ -169,7 +169,7 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin {
             _ = harmony.Patch(load,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(Plugin),
                     nameof(WrapLoad))));
-            _ = harmony.Patch(checkTiles,
+            _ = harmony.Patch(injectTileSets,
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(Plugin),
                     nameof(CheckTileMetadata))));
             _ = harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.LoadNewLevel)),
